@@ -254,6 +254,12 @@ namespace TalsaNia
             UpdateVersionStatus(version, status);
         }
 
+        private void Instance_OnShowDashboard()
+        {
+            // Raised off the UI thread, so the dashboard is posted through BeginInvoke.
+            this.BeginInvoke(new DelegateUtils.NoParameter(ShowAgentUI));
+        }
+
         public void Instance_OnShowFreeTrialsEnvNotAllowWarning(string itemName)
         {
             // Raised off the UI thread, so the dialog is posted through BeginInvoke. Null or empty
@@ -993,6 +999,8 @@ namespace TalsaNia
         private System.Windows.Forms.ContextMenuStrip contextMenuStripTray;
         private System.Windows.Forms.ToolStripMenuItem launchDashboardToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem launchLogWindowToolStripMenuItem;
+        private System.Windows.Forms.NotifyIcon notifyIconTray;
+        private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
 
         private void InitializeComponent()
         {
@@ -1003,6 +1011,8 @@ namespace TalsaNia
             contextMenuStripTray = new System.Windows.Forms.ContextMenuStrip(components);
             launchLogWindowToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             launchDashboardToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            exitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            notifyIconTray = new System.Windows.Forms.NotifyIcon(components);
             contextMenuShowNotifications.SuspendLayout();
             contextMenuStripTray.SuspendLayout();
             SuspendLayout();
@@ -1021,9 +1031,9 @@ namespace TalsaNia
             // 
             // contextMenuStripTray
             // 
-            contextMenuStripTray.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { launchLogWindowToolStripMenuItem, launchDashboardToolStripMenuItem });
+            contextMenuStripTray.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { launchLogWindowToolStripMenuItem, launchDashboardToolStripMenuItem, exitToolStripMenuItem });
             contextMenuStripTray.Name = "contextMenuStripTray";
-            contextMenuStripTray.Size = new System.Drawing.Size(184, 48);
+            contextMenuStripTray.Size = new System.Drawing.Size(184, 70);
             // 
             // launchLogWindowToolStripMenuItem
             // 
@@ -1039,6 +1049,22 @@ namespace TalsaNia
             launchDashboardToolStripMenuItem.Size = new System.Drawing.Size(183, 22);
             launchDashboardToolStripMenuItem.Text = "Launch Dashboard";
             launchDashboardToolStripMenuItem.Click += launchDashboardToolStripMenuItem_Click;
+            // 
+            // exitToolStripMenuItem
+            // 
+            exitToolStripMenuItem.Name = "exitToolStripMenuItem";
+            exitToolStripMenuItem.Size = new System.Drawing.Size(183, 22);
+            exitToolStripMenuItem.Text = "Exit";
+            exitToolStripMenuItem.Click += exitToolStripMenuItem_Click;
+            // 
+            // notifyIconTray
+            // 
+            notifyIconTray.ContextMenuStrip = contextMenuStripTray;
+            notifyIconTray.Icon = (System.Drawing.Icon)resources.GetObject("notifyIconTray.Icon");
+            notifyIconTray.Text = "Strategy Network Services";
+            notifyIconTray.Visible = true;
+            notifyIconTray.BalloonTipClicked += notifyIconTray_BalloonTipClicked;
+            notifyIconTray.DoubleClick += notifyIconTray_DoubleClick;
             // 
             // MainForm
             // 

@@ -1,0 +1,9 @@
+namespace Util
+{
+    public static class DelegateUtils
+    {
+        public delegate void NoParameter();
+
+        public delegate void StringParameter(string value);
+    }
+}
