@@ -40,7 +40,7 @@ namespace QuadaRoAgentUI
 
         internal StatusStrip statusBar = new StatusStrip { ShowItemToolTips = true };
         internal ToolStripStatusLabel statusLabel = new ToolStripStatusLabel();
-        private Form connectingDialog, workOfflineDialog, welcomeDialog;
+        internal Form connectingDialog, workOfflineDialog, welcomeDialog;
 
         public void InitStatusWindow()
         {
