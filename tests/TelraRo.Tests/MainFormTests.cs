@@ -21,6 +21,11 @@ namespace TelraRo.Tests
             return row == null ? null : row.SubItems[1].Text;
         }
 
+        private void ClickTrayItem(string text)
+        {
+            Agent.Field<NotifyIcon>(agent.form, "notifyIconTray").ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == text).PerformClick();
+        }
+
         [Fact]
         public void DashboardShowsEachItemWithTheStatusMainFormChose()
         {
@@ -102,7 +107,7 @@ namespace TelraRo.Tests
             Assert.True(agent.Ui(() =>
             {
                 agent.UI.DashboardDialog.Show(false);
-                Agent.Field<ToolStripMenuItem>(agent.form, "launchDashboardToolStripMenuItem").PerformClick();
+                ClickTrayItem("Launch Dashboard");
                 return agent.UI.DashboardDialog.Visible;
             }));
         }
@@ -113,7 +118,7 @@ namespace TelraRo.Tests
             Stopwatch watch = Stopwatch.StartNew();
             agent.Ui(() =>
             {
-                Agent.Field<ToolStripMenuItem>(agent.form, "exitToolStripMenuItem").PerformClick();
+                ClickTrayItem("Exit");
                 return true;
             });
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5));
