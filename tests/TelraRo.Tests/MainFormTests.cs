@@ -3,12 +3,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Logging;
 using QuadaRoAgentServer;
 using QuadaRoAgentServer.applications;
 using QuadaRoAgentUI;
 using QuadaRoCommonLibrary;
+using Util;
 using Xunit;
 
 namespace TelraRo.Tests
@@ -49,6 +51,24 @@ namespace TelraRo.Tests
                 return typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dashboard.list, new object[] { EventArgs.Empty });
             });
             Assert.True(agent.Until(() => agent.UI.VersionsDialog.Visible && Status(agent.UI.VersionsDialog, "3.2") == "aboutToExpire"));
+        }
+
+        [Fact]
+        public void RefreshButtonRefreshesTheSubscriptions()
+        {
+            agent.Session(7);
+            ManualResetEvent received = new ManualResetEvent(false);
+            DelegateUtils.NoParameter handler = () => received.Set();
+            Program.manager.scheduler.OnSubscriptionReceived += handler;
+            agent.Ui(() =>
+            {
+                agent.UI.DashboardDialog.Show(true);
+                agent.UI.DashboardDialog.Controls.OfType<Button>().Single(button => button.Text == "Refresh").PerformClick();
+                return true;
+            });
+            bool refreshed = received.WaitOne(10000);
+            Program.manager.scheduler.OnSubscriptionReceived -= handler;
+            Assert.True(refreshed);
         }
 
         [Fact]
