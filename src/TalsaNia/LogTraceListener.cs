@@ -88,6 +88,9 @@ namespace TalsaNia
             {
                 foreach (object o in args)
                 {
+                    // A null argument adds nothing.
+                    if (o == null)
+                        continue;
                     // Only an exact string type matches here; each string argument becomes its own
                     // " >>> " line.
                     if (o.GetType() == typeof(string))

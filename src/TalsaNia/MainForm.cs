@@ -463,8 +463,8 @@ namespace TalsaNia
                     tempInfo.trialFinalization = version.TrialFinalization;
                     tempInfo.MinBuild = version.Builds.Count > 0 ? version.Builds[0] : string.Empty;
                     // Per the comment below, StatusID values of 0 and 1 are treated as blank. A
-                    // non-blank status adds the version only when its label contains "Expired" or
-                    // "AboutToExpire"; any other label leaves the version out of the dialog.
+                    // non-blank status whose label contains "Expired" or "AboutToExpire" sets the
+                    // row's status; any other label keeps it active.
                     if (version.StatusID > 1)
                     {
                         //Is not the blank status ID
@@ -487,6 +487,10 @@ namespace TalsaNia
                             {
 
                                 tempInfo.status = Status.aboutToExpire;
+                                versionsDialog.Add(tempInfo);
+                            }
+                            else
+                            {
                                 versionsDialog.Add(tempInfo);
                             }
                         }
@@ -541,73 +545,77 @@ namespace TalsaNia
             {
                 Thread.Sleep(500);
 
-                IUIDialog downloadDialog = agentUI.DownloadDialog;
-
-                Log4NetHelper.LogInstance.Debug("download completed - > clearing the download dialog");
-                downloadDialog.Clear();
-
-                // Works on a copy of the recent entries, so the loop is not affected by the clear
-                // at the end.
-                List<RecentItemInformation> info = getAllRecentInformation();
-                Log4NetHelper.LogInstance.DebugFormat("download completed - > we have {0} items to analyze", info.Count);
-                foreach (RecentItemInformation recentInfo in info)
+                // Download statuses are recorded under the same lock, so none is lost to the clear.
+                lock (locker)
                 {
-                    Log4NetHelper.LogInstance.DebugFormat("Analizing item {0} to the recently added", recentInfo.Item.Name);
-                    string itemName = recentInfo.Item.Name;
+                    IUIDialog downloadDialog = agentUI.DownloadDialog;
 
-                    // An item with more than one version, where only some of its versions were
-                    // recorded, gets one row per recorded version, named by version. Otherwise it
-                    // gets a single row for its last version, named by item. For example, 3
-                    // versions with 1 downloaded gives one version row; 3 versions with all 3
-                    // recorded, or any single-version item, gives one item row.
-                    if (recentInfo.Item.Versions.Count > 1 && recentInfo.Item.Versions.Count != recentInfo.Versions.Values.Count)
+                    Log4NetHelper.LogInstance.Debug("download completed - > clearing the download dialog");
+                    downloadDialog.Clear();
+
+                    // Works on a copy of the recent entries, so the loop is not affected by the clear
+                    // at the end.
+                    List<RecentItemInformation> info = getAllRecentInformation();
+                    Log4NetHelper.LogInstance.DebugFormat("download completed - > we have {0} items to analyze", info.Count);
+                    foreach (RecentItemInformation recentInfo in info)
                     {
-                        foreach (Strategy version in recentInfo.Versions.Values)
+                        Log4NetHelper.LogInstance.DebugFormat("Analizing item {0} to the recently added", recentInfo.Item.Name);
+                        string itemName = recentInfo.Item.Name;
+
+                        // An item with more than one version, where only some of its versions were
+                        // recorded, gets one row per recorded version, named by version. Otherwise it
+                        // gets a single row for its last version, named by item. For example, 3
+                        // versions with 1 downloaded gives one version row; 3 versions with all 3
+                        // recorded, or any single-version item, gives one item row.
+                        if (recentInfo.Item.Versions.Count > 1 && recentInfo.Item.Versions.Count != recentInfo.Versions.Values.Count)
                         {
-                            Info tempInfo = new Info();
-                            tempInfo.name = version.Name;
-                            tempInfo.status = Status.active;
-                            tempInfo.tagData = version;
-                            tempInfo.expiration = version.Expiration;
-                            tempInfo.hasWorkspace = HasWorkspace(version);
-                            tempInfo.targetForWorkspace = version;
-                            tempInfo.trialFinalization = version.TrialFinalization;
-                            tempInfo.association = version.Association;
-                            tempInfo.MinBuild = version.Builds.Count > 0 ? version.Builds[0] : string.Empty;
-                            downloadDialog.Add(tempInfo);
-                            Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", recentInfo.Item.Name);
+                            foreach (Strategy version in recentInfo.Versions.Values)
+                            {
+                                Info tempInfo = new Info();
+                                tempInfo.name = version.Name;
+                                tempInfo.status = Status.active;
+                                tempInfo.tagData = version;
+                                tempInfo.expiration = version.Expiration;
+                                tempInfo.hasWorkspace = HasWorkspace(version);
+                                tempInfo.targetForWorkspace = version;
+                                tempInfo.trialFinalization = version.TrialFinalization;
+                                tempInfo.association = version.Association;
+                                tempInfo.MinBuild = version.Builds.Count > 0 ? version.Builds[0] : string.Empty;
+                                downloadDialog.Add(tempInfo);
+                                Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", recentInfo.Item.Name);
+                            }
+                            continue;
                         }
-                        continue;
+
+                        Info info1 = new Info();
+                        // An item with no versions makes this index -1 and throws. The catch below
+                        // then ends the whole pass, and the clear at the end is skipped, so every
+                        // entry stays for the next completion.
+                        Strategy targetVersion = recentInfo.Item.Versions[recentInfo.Item.Versions.Count - 1];
+                        info1.name = itemName;
+                        info1.status = Status.active;
+                        info1.tagData = targetVersion;
+                        info1.expiration = targetVersion.Expiration;
+                        info1.hasWorkspace = HasWorkspace(targetVersion);
+                        info1.targetForWorkspace = targetVersion;
+                        info1.association = targetVersion.Association;
+                        info1.trialFinalization = targetVersion.TrialFinalization;
+                        info1.MinBuild = targetVersion.Builds.Count > 0 ? targetVersion.Builds[0] : string.Empty;
+                        Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", recentInfo.Item.Name);
+                        downloadDialog.Add(info1);
                     }
 
-                    Info info1 = new Info();
-                    // An item with no versions makes this index -1 and throws. The catch below
-                    // then ends the whole pass, and the clear at the end is skipped, so every
-                    // entry stays for the next completion.
-                    Strategy targetVersion = recentInfo.Item.Versions[recentInfo.Item.Versions.Count - 1];
-                    info1.name = itemName;
-                    info1.status = Status.active;
-                    info1.tagData = targetVersion;
-                    info1.expiration = targetVersion.Expiration;
-                    info1.hasWorkspace = HasWorkspace(targetVersion);
-                    info1.targetForWorkspace = targetVersion;
-                    info1.association = targetVersion.Association;
-                    info1.trialFinalization = targetVersion.TrialFinalization;
-                    info1.MinBuild = targetVersion.Builds.Count > 0 ? targetVersion.Builds[0] : string.Empty;
-                    Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", recentInfo.Item.Name);
-                    downloadDialog.Add(info1);
+                    Log4NetHelper.LogInstance.DebugFormat("recents count {0} ", info.Count);
+                    // The dashboard and download dialog open only when at least one item was recorded.
+                    if (info.Count > 0)
+                    {
+                        agentUI.DashboardDialog.Show(true);
+                        agentUI.DownloadDialog.Show(true);
+                    }
+                    // The list is cleared only after a full pass without exceptions. The next download
+                    // batch then starts from an empty set.
+                    clearAllRecentInformation();
                 }
-
-                Log4NetHelper.LogInstance.DebugFormat("recents count {0} ", info.Count);
-                // The dashboard and download dialog open only when at least one item was recorded.
-                if (info.Count > 0)
-                {
-                    agentUI.DashboardDialog.Show(true);
-                    agentUI.DownloadDialog.Show(true);
-                }
-                // The list is cleared only after a full pass without exceptions. The next download
-                // batch then starts from an empty set.
-                clearAllRecentInformation();
             }
             catch (Exception ex)
             {
@@ -841,8 +849,11 @@ namespace TalsaNia
                     {
                         // Every Downloading or Downloaded notification records the version under
                         // its item. These records feed the download dialog on the next completion.
-                        RecentItemInformation recentInfo = GetRecentlyDownloaded(version.Item);
-                        recentInfo.UpdateVersion(version);
+                        lock (locker)
+                        {
+                            RecentItemInformation recentInfo = GetRecentlyDownloaded(version.Item);
+                            recentInfo.UpdateVersion(version);
+                        }
                     }
                     okToPromote = true;
                     break;

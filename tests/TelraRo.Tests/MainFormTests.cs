@@ -6,8 +6,11 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Logging;
+using QuadaRoAgentCommon.datacontracts.enumerations;
 using QuadaRoAgentServer;
 using QuadaRoAgentServer.applications;
+using QuadaRoAgentServer.packageProcess;
+using QuadaRoAgentServer.subscriptions;
 using QuadaRoAgentUI;
 using QuadaRoCommonLibrary;
 using Util;
@@ -75,9 +78,23 @@ namespace TelraRo.Tests
         public void CompletedDownloadOpensTheDownloadsDialog()
         {
             FreshPackagesFolder();
-            agent.Ui(() => { agent.UI.DownloadDialog.Show(false); return true; });
+            ListDialog downloads = agent.UI.DownloadDialog;
+            agent.Ui(() => { downloads.Show(false); return true; });
+            EventHandler statusDuringRebuild = null;
+            statusDuringRebuild = delegate
+            {
+                downloads.VisibleChanged -= statusDuringRebuild;
+                Thread status = new Thread(() => ItemSingleton.Instance.UpdateVersionStatus(ItemSingleton.Instance.getItemByName("Scalper").Versions[0], VersionStatus.Downloaded));
+                status.Start();
+                status.Join(1000);
+            };
+            downloads.VisibleChanged += statusDuringRebuild;
             agent.Session(7);
-            Assert.True(agent.Until(() => agent.UI.DownloadDialog.Visible && agent.UI.DownloadDialog.list.Items.Count == 4));
+            Assert.True(agent.Until(() => downloads.Visible && downloads.list.Items.Count == 4));
+
+            agent.Ui(() => { downloads.Show(false); return true; });
+            PackageDownloader.Instance.DownloadsCompleted();
+            Assert.True(agent.Until(() => downloads.Visible && downloads.list.Items.ContainsKey("Scalper")));
         }
 
         [Fact]
@@ -115,7 +132,7 @@ namespace TelraRo.Tests
         [Fact]
         public void TraceEventReachesTheLogWindowAndTheStatusBar()
         {
-            Trace.TraceWarning("Checking the log", "an argument", new StatusInformation { Type = StatusInformation.StatusInformationType.Error, Hint = "a hint" });
+            Trace.TraceWarning("Checking the log", "an argument", null, new StatusInformation { Type = StatusInformation.StatusInformationType.Error, Hint = "a hint" });
             TextBox log = Agent.Field<TextBox>(Agent.Field<LogForm>(agent.form, "logForm"), "text");
             Assert.True(agent.Until(() => log.Text.Contains("Warning: ") && log.Text.Contains("Checking the log") && log.Text.Contains(" >>> an argument")
                 && agent.UI.statusLabel.Text == "Checking the log" && agent.UI.statusLabel.ToolTipText == "a hint"));
