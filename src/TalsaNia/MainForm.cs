@@ -192,7 +192,7 @@ namespace TalsaNia
         /// The form is only a host for the tray and event marshalling, so it is hidden before any
         /// handler can fire.
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void MainForm_Load(object sender, EventArgs e)
         {
             ShowIcon = false;
             ShowInTaskbar = false;
@@ -225,7 +225,7 @@ namespace TalsaNia
             agentUI.OnItemClicked += agentUI_OnItemClicked;
             agentUI.OnWorkspaceClicked += agentUI_OnWorkspaceClicked; ;
 
-            agentUI.OnUpdateWorkspaceButton += UpdateViewWorkspaceButtomAsync;
+            agentUI.OnUpdateWorkspaceButton += UpdateViewWorkspaceButtonAsync;
 
             hookItemandVersionNotifications();
 
@@ -415,7 +415,7 @@ namespace TalsaNia
             }
         }
 
-        private StatusObject getStatatusObjectOfReasonStatus(QuadaRoAgentCommon.datacontracts.subscriptions.Status rstatus)
+        private StatusObject getStatusObjectOfReasonStatus(QuadaRoAgentCommon.datacontracts.subscriptions.Status rstatus)
         {
             StatusObject value = new StatusObject()
             {
@@ -436,7 +436,7 @@ namespace TalsaNia
             StatusObject status = null;
 
             QuadaRoAgentCommon.datacontracts.subscriptions.Status rstatus = ItemSingleton.Instance.getStatusByID(statusID);
-            status = getStatatusObjectOfReasonStatus(rstatus);
+            status = getStatusObjectOfReasonStatus(rstatus);
             return status;
         }
 
@@ -587,22 +587,22 @@ namespace TalsaNia
                             continue;
                         }
 
-                        Info info1 = new Info();
+                        Info itemInfo = new Info();
                         // An item with no versions makes this index -1 and throws. The catch below
                         // then ends the whole pass, and the clear at the end is skipped, so every
                         // entry stays for the next completion.
                         Strategy targetVersion = recentInfo.Item.Versions[recentInfo.Item.Versions.Count - 1];
-                        info1.name = itemName;
-                        info1.status = Status.active;
-                        info1.tagData = targetVersion;
-                        info1.expiration = targetVersion.Expiration;
-                        info1.hasWorkspace = HasWorkspace(targetVersion);
-                        info1.targetForWorkspace = targetVersion;
-                        info1.association = targetVersion.Association;
-                        info1.trialFinalization = targetVersion.TrialFinalization;
-                        info1.MinBuild = targetVersion.Builds.Count > 0 ? targetVersion.Builds[0] : string.Empty;
+                        itemInfo.name = itemName;
+                        itemInfo.status = Status.active;
+                        itemInfo.tagData = targetVersion;
+                        itemInfo.expiration = targetVersion.Expiration;
+                        itemInfo.hasWorkspace = HasWorkspace(targetVersion);
+                        itemInfo.targetForWorkspace = targetVersion;
+                        itemInfo.association = targetVersion.Association;
+                        itemInfo.trialFinalization = targetVersion.TrialFinalization;
+                        itemInfo.MinBuild = targetVersion.Builds.Count > 0 ? targetVersion.Builds[0] : string.Empty;
                         Log4NetHelper.LogInstance.DebugFormat("item {0} added to the dialog", recentInfo.Item.Name);
-                        downloadDialog.Add(info1);
+                        downloadDialog.Add(itemInfo);
                     }
 
                     Log4NetHelper.LogInstance.DebugFormat("recents count {0} ", info.Count);
@@ -722,12 +722,12 @@ namespace TalsaNia
             // The dashboard is reset before rebuilding, so items no longer returned disappear.
             agentUI.Reset();
 
-            List<Item> versions = ItemSingleton.Instance.getCurrentItems();
+            List<Item> items = ItemSingleton.Instance.getCurrentItems();
             // An empty list shows the prompt only once a subscription has been received. Before
             // that, the dashboard is left empty.
-            if (versions.Count > 0)
+            if (items.Count > 0)
             {
-                foreach (Item item in versions)
+                foreach (Item item in items)
                 {
 
                     foreach (Strategy targetVersion in item.Versions)
@@ -935,7 +935,7 @@ namespace TalsaNia
         }
 
         /// <summary>
-        /// This menu item is visible only when logForm was created in Form1_Load.
+        /// This menu item is visible only when logForm was created in MainForm_Load.
         /// </summary>
         private void launchLogWindowToolStripMenuItem_Click(object sender, EventArgs e)
         {
@@ -988,7 +988,7 @@ namespace TalsaNia
 
         #region Events
 
-        public void UpdateViewWorkspaceButtomAsync(string itemName)
+        public void UpdateViewWorkspaceButtonAsync(string itemName)
         {
         }
         #endregion
@@ -1092,7 +1092,7 @@ namespace TalsaNia
             StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             Text = "Strategy Network Services";
             WindowState = System.Windows.Forms.FormWindowState.Minimized;
-            Load += Form1_Load;
+            Load += MainForm_Load;
             FormClosing += MainForm_FormClosing;
             contextMenuShowNotifications.ResumeLayout(false);
             contextMenuStripTray.ResumeLayout(false);
