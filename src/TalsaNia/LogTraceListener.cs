@@ -74,10 +74,7 @@ namespace TalsaNia
 
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
         {
-            string msgstr = null;
-            Exception exstr = null;
             StringBuilder sb = new StringBuilder();
-            int number_of_string = 0; //number of args that are strings
             StatusInformation stat_info = null;
             // The timestamp is local time, formatted with the current culture.
             sb.Append(DateTime.Now.ToString());
@@ -95,10 +92,8 @@ namespace TalsaNia
                     // " >>> " line.
                     if (o.GetType() == typeof(string))
                     {
-                        msgstr = (string)o;
                         sb.Append("\r\n >>> ");
-                        sb.Append(msgstr);
-                        number_of_string++;
+                        sb.Append((string)o);
                     }
                     else if (o.GetType() == typeof(StatusInformation))
                     {
@@ -108,9 +103,8 @@ namespace TalsaNia
                     }
                     else if (o.GetType().IsSubclassOf(typeof(Exception)))
                     {
-                        exstr = (Exception)o;
                         sb.Append("\r\n >>> ");
-                        sb.Append(exstr.ToString());
+                        sb.Append(o.ToString());
                     }
                     else
                     {
@@ -123,7 +117,6 @@ namespace TalsaNia
             // Without a main form, the text built above is discarded.
             if (this.MainForm == null)
                 return;
-            string msg = "...";
             // Only Error, Warning and Information reach the log view; Critical, Verbose and
             // activity events are dropped.
             switch (eventType)
@@ -131,10 +124,9 @@ namespace TalsaNia
                 case TraceEventType.Error:
                 case TraceEventType.Warning:
                 case TraceEventType.Information:
-                    msg = sb.ToString();
                     // BeginInvoke queues the log handler on the main form's UI thread and returns
                     // without waiting, so the text is fully built before this point.
-                    this.MainForm.BeginInvoke(m_LogDispatcher, new object[] { msg, eventType });
+                    this.MainForm.BeginInvoke(m_LogDispatcher, new object[] { sb.ToString(), eventType });
                     break;
             }
             if (stat_info != null)

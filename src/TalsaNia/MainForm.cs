@@ -112,8 +112,7 @@ namespace TalsaNia
         }
         private List<RecentItemInformation> getAllRecentInformation()
         {
-            List<RecentItemInformation> value = new List<RecentItemInformation>(_recentlyDownloaded.Values);
-            return value;
+            return new List<RecentItemInformation>(_recentlyDownloaded.Values);
         }
         private void clearAllRecentInformation()
         {
@@ -223,7 +222,7 @@ namespace TalsaNia
             agentUI.OnRefreshSubscriptions += agentUI_OnRefreshSubscriptions;
             PackageDownloader.Instance.OnDownloadCompleted += agentUI_OnDownloadsCompleted;
             agentUI.OnItemClicked += agentUI_OnItemClicked;
-            agentUI.OnWorkspaceClicked += agentUI_OnWorkspaceClicked; ;
+            agentUI.OnWorkspaceClicked += agentUI_OnWorkspaceClicked;
 
             agentUI.OnUpdateWorkspaceButton += UpdateViewWorkspaceButtonAsync;
 
@@ -417,15 +416,13 @@ namespace TalsaNia
 
         private StatusObject getStatusObjectOfReasonStatus(QuadaRoAgentCommon.datacontracts.subscriptions.Status rstatus)
         {
-            StatusObject value = new StatusObject()
+            return new StatusObject()
             {
                 ID = rstatus.ID,
                 Content = rstatus.Content,
                 DisplayTime = rstatus.DisplayTime,
                 Label = rstatus.Label
             };
-
-            return value;
         }
 
         /// <summary>
@@ -433,11 +430,8 @@ namespace TalsaNia
         /// </summary>
         private StatusObject lookupStatus(int statusID)
         {
-            StatusObject status = null;
-
             QuadaRoAgentCommon.datacontracts.subscriptions.Status rstatus = ItemSingleton.Instance.getStatusByID(statusID);
-            status = getStatusObjectOfReasonStatus(rstatus);
-            return status;
+            return getStatusObjectOfReasonStatus(rstatus);
         }
 
         private void agentUI_OnItemClicked(object tag)
@@ -468,8 +462,7 @@ namespace TalsaNia
                     if (version.StatusID > 1)
                     {
                         //Is not the blank status ID
-                        StatusObject aStatus = null;
-                        aStatus = lookupStatus(version.StatusID);
+                        StatusObject aStatus = lookupStatus(version.StatusID);
 
                         if (aStatus != null)
                         {
@@ -792,8 +785,7 @@ namespace TalsaNia
             {
                 if (version.Item != null)
                 {
-                    object[] parameterAry = { version.Item.Name };
-                    BeginInvoke(new DelegateUtils.StringParameter(agentUI.RemoveItem), parameterAry);
+                    BeginInvoke(new DelegateUtils.StringParameter(agentUI.RemoveItem), version.Item.Name);
                     Log4NetHelper.LogInstance.DebugFormat("Dashboard Item Status, Removed: {0}", version.Item.Name);
                 }
                 else
@@ -902,15 +894,14 @@ namespace TalsaNia
                     }
 
                     Delegate delegateActivate = new MarkAsActiveDelegate(agentUI.MarkItemAsActive);
-                    // Only a version with StatusValue above zero whose status leaves okToPromote
+                    // Only a version with StatusValue past Pending whose status leaves okToPromote
                     // false (Extended here) consults the status label. Pending, Downloading,
                     // Downloaded, Active and Update always post MarkItemAsActive.
-                    if (((int)version.StatusValue > 0) && !okToPromote)
+                    if (version.StatusValue > VersionStatus.Pending && !okToPromote)
                     {
-                        StatusObject aStatus = null;
                         // The gate above tests StatusValue, but the label is looked up by
                         // StatusID.
-                        aStatus = lookupStatus(version.StatusID);
+                        StatusObject aStatus = lookupStatus(version.StatusID);
 
                         // "Expired" is checked before "AboutToExpire", and the match is
                         // case-sensitive. Any other label keeps the status set in the switch and
